@@ -10,11 +10,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 
-internal static class PayloadIntegrity
-{
-    internal const string Sha256 = "b9353c4ba36a85ae421589ca92c9ada3fb529862217ce31cf8d93a85f3f0a769";
-}
-
 internal static class Package
 {
     internal const string Product = "NorvoDor Basic";
@@ -269,7 +264,12 @@ internal static class SetupProgram
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            // This check follows the three option branches, so any argument they did not handle is
+            if (args.Length == 1 && args[0] == "--uninstall")
+            {
+                Package.Uninstall();
+                return 0;
+            }
+            // This check follows the four option branches, so any argument they did not handle is
             // refused.
             if (args.Length > 0) throw new ArgumentException("지원되지 않는 설치 옵션입니다.");
             Application.Run(new SetupWindow());
