@@ -176,7 +176,7 @@ sealed class MainWindow : Form {
   readonly Label offlineText = new Label();
   readonly ToolStripStatusLabel status = new ToolStripStatusLabel("연결 중…");
   readonly ToolStripMenuItem back = new ToolStripMenuItem("뒤로");
-  string lastUrl = "https://objective.lorvevel.app/pro?source=windows&edition=pro";
+  string lastUrl = NativePolicy.Home;
   bool initializing;
   bool runtimeMissing;
   HakoImportReceiver hakoImports;
@@ -198,7 +198,7 @@ sealed class MainWindow : Form {
     reload.ShortcutKeys = Keys.Control | Keys.R;
     reload.Click += async (_, __) => await Retry();
     var home = new ToolStripMenuItem("홈");
-    home.Click += (_, __) => { lastUrl = "https://objective.lorvevel.app/pro?source=windows&edition=pro"; if (browser.CoreWebView2 != null) browser.CoreWebView2.Navigate(lastUrl); };
+    home.Click += (_, __) => { lastUrl = NativePolicy.Home; if (browser.CoreWebView2 != null) browser.CoreWebView2.Navigate(lastUrl); };
     var external = new ToolStripMenuItem("브라우저에서 열기");
     external.Click += (_, __) => NativePolicy.OpenExternal(lastUrl);
     var about = new ToolStripMenuItem("정보");
@@ -371,7 +371,7 @@ sealed class MainWindow : Form {
       core.ProcessFailed += (_, __) => ShowOffline("화면을 불러오는 중 문제가 발생했습니다. 앱을 닫고 다시 실행해 주세요.");
       // The object is defined only in the top frame, over https on the default port, for the two
       // listed hosts. It is non-writable and non-configurable, so page script cannot replace it.
-      await core.AddScriptToExecuteOnDocumentCreatedAsync("(() => { if (window !== window.top || location.protocol !== 'https:' || location.port || !['objective.lorvevel.app','hyper-objective.lorvevel.chatgpt.site'].includes(location.hostname)) return; Object.defineProperty(window, 'HyperObjectiveNative', { value: Object.freeze({ platform: 'windows', version: '1.2', importTranscript: true, openLogin: function(url) { window.chrome.webview.postMessage({ type: 'login', url: String(url) }); } }), writable: false, configurable: false }); })();");
+      await core.AddScriptToExecuteOnDocumentCreatedAsync("(() => { if (window !== window.top || location.protocol !== 'https:' || location.port || !['app.vendor.example','mirror.vendor.example'].includes(location.hostname)) return; Object.defineProperty(window, 'HyperObjectiveNative', { value: Object.freeze({ platform: 'windows', version: '1.2', importTranscript: true, openLogin: function(url) { window.chrome.webview.postMessage({ type: 'login', url: String(url) }); } }), writable: false, configurable: false }); })();");
       // Navigation comes last so the first document already has the handlers and the injected
       // script.
       core.Navigate(lastUrl);
