@@ -46,7 +46,8 @@ public class SetupCommandTests
             Assert.Equal(0, run.Run(Setup, "--inspect-uninstaller", file));
             var script = File.ReadAllText(file);
             var names = Regex.Match(script, @"\$names = @\((.*)\)").Groups[1].Value.Split(',');
-            Assert.Equal(Package.Files.Take(12).Select(f => "'" + f + "'"), names);
+            Assert.Equal(Package.Files.Where(f => f != ".norvodor-install").Select(f => "'" + f + "'"), names);
+            Assert.Equal(12, names.Length);
             Assert.Contains(@"'Programs\NorvoDor'", script);
         }
     }
