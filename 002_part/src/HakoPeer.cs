@@ -46,12 +46,11 @@ internal sealed class HakoPeer : IDisposable {
             handle = OpenProcess(ProcessQueryLimitedInformation, false, id);
             if (handle == null || handle.IsInvalid) return null;
             // Every call returns 0 on success; APPMODEL_ERROR_NO_PACKAGE or any other code refuses.
-            uint length = 256, pathLength = 1024, imageLength = 1024;
-            var family = new StringBuilder((int)length);
-            var fullName = new StringBuilder((int)length);
-            if (GetPackageFamilyName(handle, ref length, family) != 0) return null;
-            length = (uint)fullName.Capacity;
-            if (GetPackageFullName(handle, ref length, fullName) != 0) return null;
+            uint familyLength = 256, fullNameLength = 256, pathLength = 1024, imageLength = 1024;
+            var family = new StringBuilder((int)familyLength);
+            if (GetPackageFamilyName(handle, ref familyLength, family) != 0) return null;
+            var fullName = new StringBuilder((int)fullNameLength);
+            if (GetPackageFullName(handle, ref fullNameLength, fullName) != 0) return null;
             var path = new StringBuilder((int)pathLength);
             if (GetPackagePathByFullName(fullName.ToString(), ref pathLength, path) != 0) return null;
             var image = new StringBuilder((int)imageLength);
