@@ -91,6 +91,9 @@ internal static class Package
     internal static void Extract(byte[] payload, string destination, bool install)
     {
         var full = Path.GetFullPath(destination);
+        // A trailing separator is dropped, except on a bare root, so the folder equals the
+        // resolved parent of each entry below.
+        if (full.Length > Path.GetPathRoot(full).Length) full = full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         EnsureNoReparse(full);
         // Install writes only to the fixed per-user path, so the later uninstall script, which
         // rebuilds that same path on its own, always finds what was installed.
