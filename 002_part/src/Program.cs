@@ -117,7 +117,7 @@ internal static class Program {
     if (args.Length > 0 && args[0] == "--self-test") {
       try {
         NativePolicy.SelfTest();
-        if (NativePolicy.IsOtherEdition("https://app.vendor.example/pro?source=windows&edition=pro")
+        if (NativePolicy.IsOtherEdition(NativePolicy.Home)
           || !NativePolicy.IsOtherEdition("https://app.vendor.example/")) {
           throw new Exception("Edition navigation policy failed");
         }
@@ -287,7 +287,7 @@ sealed class MainWindow : Form {
 
   async Task Retry() {
     if (runtimeMissing) {
-      NativePolicy.OpenExternal("https://developer.microsoft.com/microsoft-edge/webview2/");
+      NativePolicy.OpenExternal(NativePolicy.RuntimeDownload);
       return;
     }
     offline.Visible = false;
@@ -380,7 +380,7 @@ sealed class MainWindow : Form {
       runtimeMissing = true;
       ShowOffline("Microsoft Edge WebView2 Runtime이 필요합니다.\n아래 버튼을 누르면 Microsoft 공식 다운로드 페이지가 열립니다.");
       if (MessageBox.Show("Microsoft Edge WebView2 Runtime이 필요합니다.\nMicrosoft 공식 다운로드 페이지를 여시겠습니까?\n설치를 마친 뒤 이 앱을 다시 실행해 주세요.", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) {
-        NativePolicy.OpenExternal("https://developer.microsoft.com/microsoft-edge/webview2/");
+        NativePolicy.OpenExternal(NativePolicy.RuntimeDownload);
       }
     } catch (Exception e) {
       ShowOffline("앱을 시작할 수 없습니다. 다시 시도해 주세요.\n" + e.Message);
