@@ -105,9 +105,9 @@ internal static class NativePolicy {
 }
 
 internal static class Program {
-  [System.Runtime.InteropServices.DllImport("user32.dll")]
+  [DllImport("user32.dll")]
   static extern bool SetProcessDPIAware();
-  [System.Runtime.InteropServices.DllImport("shell32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+  [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
   static extern int SetCurrentProcessExplicitAppUserModelID(string appID);
 
   [STAThread]
@@ -127,10 +127,8 @@ internal static class Program {
         // A missing runtime is reported instead of failing, since the app still offers the runtime
         // download in that case.
         try {
-          runtime = Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString(null, null);
-        } catch (
-          Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException
-        ) {
+          runtime = CoreWebView2Environment.GetAvailableBrowserVersionString(null, null);
+        } catch (WebView2RuntimeNotFoundException) {
           runtime = "Not installed: app will offer the official runtime download";
         }
         string ok =
