@@ -177,18 +177,18 @@ internal sealed class HakoImportReceiver : IDisposable {
             CancelWeb(cancelled);
             return true;
         }
-        string id = HakoImportPolicy.Text(message, "requestId"), currentResultBinding = HakoImportPolicy.Text(message, "binding");
+        string id = HakoImportPolicy.Text(message, "requestId"), resultBinding = HakoImportPolicy.Text(message, "binding");
         string code = HakoImportPolicy.Text(message, "code");
-        if (!HakoImportPolicy.Keys(message, "type", "version", "requestId", "binding", "code") || !HakoImportPolicy.Id(id) || !HakoImportPolicy.Binding(currentResultBinding) || !HakoImportPolicy.ResultCode(code)) return true;
+        if (!HakoImportPolicy.Keys(message, "type", "version", "requestId", "binding", "code") || !HakoImportPolicy.Id(id) || !HakoImportPolicy.Binding(resultBinding) || !HakoImportPolicy.ResultCode(code)) return true;
         lock (gate) {
             // Only the single pending request that was actually offered, with matching id and
             // binding, may be completed. Stale, duplicate or mismatched results are swallowed, and
             // true is still returned as handled.
-            if (pending == null || !pending.Offered || pending.Id != id || pending.Binding != currentResultBinding) return true;
+            if (pending == null || !pending.Offered || pending.Id != id || pending.Binding != resultBinding) return true;
             // An APPLIED result is downgraded when the target stopped being ready, the binding
             // moved on, or the input desktop is no longer the default one. The web page cannot
             // confirm an insertion the receiver can no longer vouch for.
-            if (code == "APPLIED" && (!ready || binding != currentResultBinding || !unlocked())) code = "APPLY_UNCONFIRMED";
+            if (code == "APPLIED" && (!ready || binding != resultBinding || !unlocked())) code = "APPLY_UNCONFIRMED";
             pending.Completion.TrySetResult(code); pending = null;
         }
         return true;
@@ -294,8 +294,8 @@ internal sealed class HakoImportReceiver : IDisposable {
                     return;
                 }
                 cancel.CancelAfter(65000); // bounded completion wait
-                var delay = new byte[1];
-                var pipeClosed = pipe.ReadAsync(delay, 0, 1, cancel.Token);
+                var probe = new byte[1];
+                var pipeClosed = pipe.ReadAsync(probe, 0, 1, cancel.Token);
                 // Three outcomes race here. The web confirms, the client closes or sends a byte,
                 // or 60 seconds pass. The linked token is set for 65 seconds, so the delay
                 // normally wins before cancellation throws.
@@ -386,7 +386,7 @@ internal sealed class HakoImportReceiver : IDisposable {
         // With a null owner, the UI path is never used. The test calls Prepare, Offer and
         // OnWebMessage directly, with the lock check replaced.
         using (var receiver = new HakoImportReceiver(null, () => true, s => sent.Add(s), () => isUnlocked)) {
-            string prefix = Guid.NewGuid().ToString("D"), nextPrefix = Guid.NewGuid().ToString("D"), code;
+            string firstBinding = Guid.NewGuid().ToString("D"), nextBinding = Guid.NewGuid().ToString("D"), code;
             Func<string, bool, Dictionary<string, object>> state = (currentBinding, available) => new Dictionary<string, object> {
                 { "type", "hako.import.state" }, { "version", 1 }, { "ready", available }, { "binding", currentBinding }
             };
@@ -394,30 +394,30 @@ internal sealed class HakoImportReceiver : IDisposable {
                 { "type", "hako.import.result" }, { "version", 1 }, { "requestId", id }, { "binding", currentBinding }, { "code", resultCode }
             };
             if (receiver.Prepare("first", out code) != null || code != "TARGET_NOT_READY") throw new Exception("Unopened voice workspace not detected");
-            receiver.OnWebMessage(state(prefix, true));
+            receiver.OnWebMessage(state(firstBinding, true));
             var first = receiver.Prepare("first", out code);
             if (first == null || code != "READY" || first.Completion.Task.IsCompleted) throw new Exception("Prepare completed before apply");
             if (receiver.Prepare("parallel", out code) != null || code != "TARGET_BUSY") throw new Exception("Parallel request accepted");
             if (receiver.Offer(first, "가상 테스트 문장") != null || first.Completion.Task.IsCompleted || sent.Count != 1) throw new Exception("Offer did not wait for web apply");
-            receiver.OnWebMessage(result("wrong", prefix, "APPLIED"));
-            receiver.OnWebMessage(result("first", nextPrefix, "APPLIED"));
+            receiver.OnWebMessage(result("wrong", firstBinding, "APPLIED"));
+            receiver.OnWebMessage(result("first", nextBinding, "APPLIED"));
             if (first.Completion.Task.IsCompleted) throw new Exception("Stale result accepted");
-            receiver.OnWebMessage(result("first", prefix, "APPLIED"));
+            receiver.OnWebMessage(result("first", firstBinding, "APPLIED"));
             if (!first.Completion.Task.IsCompleted || first.Completion.Task.Result != "APPLIED") throw new Exception("Explicit web apply not acknowledged");
             if (receiver.Prepare("first", out code) != null || code != "LIMIT_REACHED") throw new Exception("Duplicate request accepted");
             var changing = receiver.Prepare("changing", out code); receiver.Offer(changing, "다음 가상 문장");
-            receiver.OnWebMessage(state(nextPrefix, true));
+            receiver.OnWebMessage(state(nextBinding, true));
             if (changing.Completion.Task.Result != "TARGET_CHANGED" || !sent[sent.Count - 1].Contains("hako.import.cancel")) throw new Exception("Changed account/workspace did not cancel");
             var locked = receiver.Prepare("locked", out code); receiver.Offer(locked, "가상 문장"); isUnlocked = false;
-            receiver.OnWebMessage(result("locked", nextPrefix, "APPLIED"));
+            receiver.OnWebMessage(result("locked", nextBinding, "APPLIED"));
             if (locked.Completion.Task.Result != "APPLY_UNCONFIRMED") throw new Exception("Locked result falsely confirmed");
             isUnlocked = true;
             var cancelled = receiver.Prepare("disconnect", out code); receiver.Offer(cancelled, "가상 문장"); receiver.CancelPending(cancelled, "CANCELLED");
-            receiver.OnWebMessage(result("disconnect", nextPrefix, "APPLIED"));
+            receiver.OnWebMessage(result("disconnect", nextBinding, "APPLIED"));
             if (cancelled.Completion.Task.Result != "CANCELLED") throw new Exception("Cancelled result changed");
             var navigate = receiver.Prepare("navigation", out code); receiver.Invalidate("TARGET_CHANGED");
             if (receiver.Offer(navigate, "가상 문장") != "TARGET_CHANGED") throw new Exception("Stale prepared request applied");
-            receiver.OnWebMessage(state(nextPrefix, true));
+            receiver.OnWebMessage(state(nextBinding, true));
             // The history is filled up to the 128 cap to check that new ids are refused.
             for (int i = receiver.history.Count; i < 128; i++) receiver.history.Add("limit_" + i);
             if (receiver.Prepare("overflow", out code) != null || code != "LIMIT_REACHED") throw new Exception("Unbounded request history");
