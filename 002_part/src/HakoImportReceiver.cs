@@ -81,7 +81,7 @@ internal sealed class HakoImportReceiver : IDisposable {
         // unobserved.
         task.ContinueWith(failed => { var ignored = failed.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
     }
-    internal void Start() { Forget(Task.Run((Func<Task>)Listen)); }
+    internal void Start() { Forget(Task.Run(Listen)); }
     private async Task Listen() {
         while (!stopping.IsCancellationRequested) {
             NamedPipeServerStream accepted = null;
