@@ -67,7 +67,7 @@ try {
     }
 }
 
-static class SetupProgram
+static class UninstallProgram
 {
     [STAThread]
     static int Main(string[] args)
